@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 internal static class Program
 {
-    const string Api = "https://portal.example";
+    static string Api = Environment.GetEnvironmentVariable("DALTAVEL_API") ?? "https://portal.example";
     static string Base = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DaltaVel");
     static Label status;
 
