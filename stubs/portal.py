@@ -5,7 +5,7 @@
 import http.server, io, os, sys, zipfile
 
 # Substituto do Moonlight.exe: anota os argumentos em moonlight.log ao lado dele
-MOONLIGHT = '#!/bin/sh\necho "$@" >> "$(dirname "$0")/moonlight.log"\n'
+MOONLIGHT = '#!/bin/sh\n# substituto do Moonlight\necho "$@" >> "$(dirname "$0")/moonlight.log"\n'
 
 buf = io.BytesIO()
 with zipfile.ZipFile(buf, 'w', zipfile.ZIP_STORED) as z:
