@@ -117,18 +117,18 @@ public class InstallerTests : IDisposable
     }
 
     // responde com a tecla a caixa "DaltaVel" e espera ela sumir; a tecla se perde se a caixa
-    // ainda nao a atende, e entao vai de novo
+    // ainda nao a atende, e entao vai de novo, so para a mesma caixa
     static void Answer(string key)
     {
-        bool answered = false;
+        string box = null;
         for (int i = 0; i < 100; i++, Thread.Sleep(300)) {
-            var w = Run("xdotool", "search --onlyvisible --name ^DaltaVel$");
-            if (w != "") {
-                Run("xdotool", "key --window " + w.Split('\n')[0] + " " + key);
-                answered = true;
-            } else if (answered) {
+            var shown = Run("xdotool", "search --onlyvisible --name ^DaltaVel$").Split('\n');
+            if (box == null && shown[0] != "")
+                box = shown[0];
+            if (box != null && Array.IndexOf(shown, box) < 0)
                 return;
-            }
+            if (box != null)
+                Run("xdotool", "key --window " + box + " " + key);
         }
         throw new TimeoutException("nenhuma caixa DaltaVel apareceu ou sumiu");
     }
