@@ -72,7 +72,7 @@ internal static class Program
         return code;
     }
 
-    static void Set(string s)
+    static void SetStatus(string s)
     {
         try { status.Invoke(new Action(() => status.Text = s)); }
         catch { }
@@ -81,7 +81,7 @@ internal static class Program
     static void Install()
     {
         Directory.CreateDirectory(Base);
-        Set("Gravando arquivos...");
+        SetStatus("Gravando arquivos...");
         WriteResource("connect.ps1");
         WriteResource("connect.cmd");
         WriteResource("uninstall.cmd");
@@ -89,11 +89,11 @@ internal static class Program
         string mlDir = Path.Combine(Base, "Moonlight");
         string mlExe = Path.Combine(mlDir, "Moonlight.exe");
         if (!File.Exists(mlExe)) {
-            Set("Baixando o Moonlight (30 MB)...");
+            SetStatus("Baixando o Moonlight (30 MB)...");
             string zip = Path.Combine(Base, "moonlight.zip");
             using (var wc = new WebClient()) {
                 wc.DownloadProgressChanged += (s, e) =>
-                    Set("Baixando o Moonlight... " +
+                    SetStatus("Baixando o Moonlight... " +
                         e.ProgressPercentage + "%");
                 var done = new ManualResetEvent(false);
                 Exception err = null;
@@ -113,7 +113,7 @@ internal static class Program
             if (new FileInfo(zip).Length < 10 * 1024 * 1024)
                 throw new Exception("download do Moonlight incompleto");
 
-            Set("Instalando o Moonlight...");
+            SetStatus("Instalando o Moonlight...");
             if (Directory.Exists(mlDir)) {
                 Directory.Delete(mlDir, true);
             }
@@ -136,7 +136,7 @@ internal static class Program
             }
         }
 
-        Set("Registrando o link daltavel://...");
+        SetStatus("Registrando o link daltavel://...");
         using (var k = Registry.CurrentUser.CreateSubKey(
                    @"Software\Classes\daltavel")) {
             k.SetValue("", "URL:DaltaVel");
@@ -160,7 +160,7 @@ internal static class Program
             k.SetValue("NoModify", 1, RegistryValueKind.DWord);
             k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
         }
-        Set("Pronto.");
+        SetStatus("Pronto.");
     }
 
     static void WriteResource(string name)
