@@ -125,10 +125,11 @@ public class InstallerTests : IDisposable
             var shown = Run("xdotool", "search --onlyvisible --name ^DaltaVel$").Split('\n');
             if (box == null && shown[0] != "")
                 box = shown[0];
-            if (box != null && Array.IndexOf(shown, box) < 0)
+            if (box == null)
+                continue;
+            if (Array.IndexOf(shown, box) < 0)
                 return;
-            if (box != null)
-                Run("xdotool", "key --window " + box + " " + key);
+            Run("xdotool", "key --window " + box + " " + key);
         }
         throw new TimeoutException("nenhuma caixa DaltaVel apareceu ou sumiu");
     }
